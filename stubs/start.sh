@@ -7,7 +7,7 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 bin=$root/src/ObleNo/bin/Debug/net48
 port=${PORT:-8470}
-dotnet build "$root/src/ObleNo" -nologo -v q > /dev/null
+dotnet build "$root/src/ObleNo" -nologo -v q
 "$root/stubs/server.sh" "$root/stubs/published" "$port" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
@@ -18,4 +18,4 @@ GameExe=${GAME_EXE:-$root/stubs/game.sh}
 GameArgs=-windowed -lang en
 INI
 cd "$bin"
-if [ -n "$DISPLAY" ]; then mono ObleNo.exe; else xvfb-run -a mono ObleNo.exe; fi
+if [ -n "$DISPLAY" ]; then mono ObleNo.exe; else xvfb-run -a -s "-screen 0 1280x900x24" mono ObleNo.exe; fi
