@@ -199,7 +199,7 @@ namespace ObleNo {
                     if (f.Length < 3) continue;
                     long sz; long.TryParse(f[1].Trim(), out sz);
                     string path = f[2].Trim().Replace('\\', '/').TrimStart('/');
-                    if (path.Length == 0 || path.Contains("..")) continue;
+                    if (path.Length == 0 || path.Contains("..") || Path.IsPathRooted(path)) continue;
                     list.Add(new ManifestEntry { Sha256 = f[0].Trim().ToLowerInvariant(), Size = sz, Path = path });
                 }
                 return list;

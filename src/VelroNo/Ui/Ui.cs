@@ -411,8 +411,8 @@ namespace VelroNo.Ui
         {
             get { return _items; }
             // A null list is stored as empty, which makes hit testing return −1 and painting draw
-            // only the backing.
-            set { _items = value ?? new string[0]; Invalidate(); }
+            // only the backing. A selection that no longer fits the new list is cleared.
+            set { _items = value ?? new string[0]; if (_selected >= _items.Length) _selected = -1; Invalidate(); }
         }
 
         public int SelectedIndex { get { return _selected; } }
