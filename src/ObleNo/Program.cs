@@ -21,10 +21,10 @@ namespace ObleNo
         {
             try
             {
-                // Asks for a combined protocol value; on a runtime that rejects it, the assignment
+                // Asks for TLS 1.2 and 1.3; on a runtime that rejects them, the assignment
                 // throws and the catch narrows to TLS 1.2 alone. If that also fails, startup
                 // continues with the runtime default.
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {
