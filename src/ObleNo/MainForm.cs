@@ -66,7 +66,7 @@ namespace ObleNo
         /// <summary>
         /// Copied to Updater.Threads in StartUpdate.
         /// </summary>
-        private int _downloadThreads = 6;
+        private int _downloadThreads = Updater.DefaultThreads;
 
         public MainForm()
         {
