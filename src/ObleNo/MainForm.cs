@@ -578,7 +578,7 @@ namespace ObleNo
             // Before the handle exists, the action runs on the calling thread. Afterwards
             // BeginInvoke queues it without blocking the updater. Exceptions, including those from
             // a disposed form, are swallowed.
-            try { if (IsHandleCreated) BeginInvoke((Delegate)a); else a(); } catch { }
+            try { if (IsHandleCreated) BeginInvoke(a); else a(); } catch { }
         }
 
         /// <summary>The hero artwork, from the embedded resource ending in hero.png.</summary>
