@@ -520,8 +520,7 @@ namespace ObleNo
 
         private void LaunchGame()
         {
-            // Same resolution rule as GameExePath.
-            string exe = Path.IsPathRooted(_gameExe) ? _gameExe : Path.Combine(AppDir(), _gameExe);
+            string exe = GameExePath();
             try
             {
                 if (!File.Exists(exe))
