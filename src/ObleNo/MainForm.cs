@@ -525,7 +525,7 @@ namespace ObleNo
             {
                 if (!File.Exists(exe))
                 {
-                    MessageBox.Show(this, "Game executable not found:\n" + exe + "\n\nSet GameExe in velrono-launcher.ini.",
+                    MessageBox.Show(this, "Game executable not found:\n" + exe + "\n\nSet GameExe in " + ConfigName + ".",
                                     "VelroNo Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
