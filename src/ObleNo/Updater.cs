@@ -477,9 +477,7 @@ namespace ObleNo {
                     lock (_lock) _current = e.Path;
 
                     try {
-                        Updater u = _u;
-                        ManifestEntry file = e;
-                        u.DownloadFile(file, delegate(long recv) { Interlocked.Exchange(ref _inflight[slot], recv); });
+                        _u.DownloadFile(e, delegate(long recv) { Interlocked.Exchange(ref _inflight[slot], recv); });
                         FileInfo fi = new FileInfo(_u.Local(e.Path));
                         lock (_lock) {
                             // cache what we just wrote, so a later play needs no hashing at all
