@@ -46,27 +46,27 @@ namespace ObleNo {
             _localRoot = localRoot;
         }
 
-        private void S(string m) { Action<string> h = Status; if (h != null) h(m); }
-        private void P(int pct, string d) { Action<int, string> h = Progress; if (h != null) h(pct, d); }
+        private void ReportStatus(string m) { Action<string> h = Status; if (h != null) h(m); }
+        private void ReportProgress(int pct, string d) { Action<int, string> h = Progress; if (h != null) h(pct, d); }
         private void Done(bool ok, string m) { Action<bool, string> h = Finished; if (h != null) h(ok, m); }
 
         public void Run() {
             try {
-                S("Checking for updates...");
-                P(0, "Contacting the update server...");
+                ReportStatus("Checking for updates...");
+                ReportProgress(0, "Contacting the update server...");
                 string why;
                 List<ManifestEntry> manifest = FetchManifest(out why);
                 if (manifest == null) { Done(true, why + " - you can still play."); return; }
                 if (manifest.Count == 0) { Done(true, "No client files published yet - you can still play."); return; }
 
-                S("Verifying game files...");
+                ReportStatus("Verifying game files...");
                 List<ManifestEntry> todo;
                 long todoBytes;
                 Dictionary<string, CacheEntry> cache = Verify(manifest, out todo, out todoBytes);
                 if (Cancel) { Done(true, "Update cancelled."); return; }
                 if (todo.Count == 0) {
                     SaveCache(cache);
-                    P(100, "All files up to date.");
+                    ReportProgress(100, "All files up to date.");
                     Done(true, "Game is up to date.");
                     return;
                 }
@@ -82,9 +82,9 @@ namespace ObleNo {
                     return c != 0 ? c : string.CompareOrdinal(a.Path, b.Path);
                 });
 
-                S("Downloading " + todo.Count + " file" + (todo.Count == 1 ? "" : "s") +
-                  " (" + Human(todoBytes) + ")" +
-                  (threads > 1 ? " on " + threads + " connections" : "") + "...");
+                ReportStatus("Downloading " + todo.Count + " file" + (todo.Count == 1 ? "" : "s") +
+                             " (" + Human(todoBytes) + ")" +
+                             (threads > 1 ? " on " + threads + " connections" : "") + "...");
 
                 Batch batch = new Batch(this, todo, cache, threads);
                 batch.Start();
@@ -105,10 +105,10 @@ namespace ObleNo {
                     int got0 = batch.DoneCount;
                     int pct = todoBytes > 0 ? (int)(overall * 100 / todoBytes)
                                             : (int)(got0 * 100.0 / todo.Count);
-                    P(Math.Min(100, pct),
-                      "(" + got0 + "/" + todo.Count + ")  " + batch.Current +
-                      "   " + Human(overall) + " / " + Human(todoBytes) +
-                      "   " + Human((long)rate) + "/s");
+                    ReportProgress(Math.Min(100, pct),
+                                   "(" + got0 + "/" + todo.Count + ")  " + batch.Current +
+                                   "   " + Human(overall) + " / " + Human(todoBytes) +
+                                   "   " + Human((long)rate) + "/s");
                     if (finished) break;
                     System.Threading.Thread.Sleep(250);
                 }
@@ -119,11 +119,11 @@ namespace ObleNo {
 
                 if (Cancel) { Done(true, "Update cancelled - " + got + " file(s) downloaded."); return; }
                 if (batch.Failed.Count > 0) {
-                    P(100, "Finished with errors.");
+                    ReportProgress(100, "Finished with errors.");
                     Done(false, got + " file(s) updated, " + batch.Failed.Count + " failed. " + batch.FirstError);
                     return;
                 }
-                P(100, "Update complete.");
+                ReportProgress(100, "Update complete.");
                 Done(true, "Update complete - " + got + " file(s) downloaded.");
             } catch (Exception ex) {
                 Done(false, "Update failed: " + ex.Message);
@@ -150,7 +150,7 @@ namespace ObleNo {
                 ManifestEntry e = manifest[i];
                 long now = sw.ElapsedMilliseconds;
                 if (now - lastPaint >= 100 || i == manifest.Count - 1) {
-                    P(i * 100 / Math.Max(1, manifest.Count), "Verifying game files...  " + (i + 1) + " / " + manifest.Count);
+                    ReportProgress(i * 100 / Math.Max(1, manifest.Count), "Verifying game files...  " + (i + 1) + " / " + manifest.Count);
                     lastPaint = now;
                 }
 
