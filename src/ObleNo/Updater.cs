@@ -102,11 +102,11 @@ namespace ObleNo {
                         lastPaint = now;
                         lastSeen = overall;
                     }
-                    int got0 = batch.DoneCount;
+                    int doneCount = batch.DoneCount;
                     int pct = todoBytes > 0 ? (int)(overall * 100 / todoBytes)
-                                            : (int)(got0 * 100.0 / todo.Count);
+                                            : (int)(doneCount * 100.0 / todo.Count);
                     ReportProgress(Math.Min(100, pct),
-                                   "(" + got0 + "/" + todo.Count + ")  " + batch.Current +
+                                   "(" + doneCount + "/" + todo.Count + ")  " + batch.Current +
                                    "   " + Human(overall) + " / " + Human(todoBytes) +
                                    "   " + Human((long)rate) + "/s");
                     if (finished) break;
